@@ -346,6 +346,7 @@ public sealed class MainForm : Form
         }
         catch { }
         _shutdownDone = true;
+        Enabled = true;   // Mono は無効なフォームへの Close を無視する
         // Close() runs again with _shutdownDone set, so this time the close is not cancelled.
         Close();
     }

@@ -73,7 +73,7 @@ public sealed class MultiViewPanel : UserControl
     /// <summary>
     /// 設定を反映する。接続設定が変わったチャンネルだけを再起動し、分割数が変わったときはグリッドを組み直す。
     /// </summary>
-    public async Task ApplyAsync(AppSettings settings, StreamCatalog catalog, IReadOnlySet<int> changedChannels)
+    public async Task ApplyAsync(AppSettings settings, StreamCatalog catalog, ISet<int> changedChannels)
     {
         // The first apply always builds the grid, because _settings is still null.
         bool layoutChanged = _settings is null || _layout != settings.Layout;

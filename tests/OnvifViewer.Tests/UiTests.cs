@@ -1,0 +1,138 @@
+using System.IO;
+using OnvifViewer.Models;
+using OnvifViewer.Onvif;
+using OnvifViewer.Services;
+using OnvifViewer.UI;
+
+namespace OnvifViewer.Tests;
+
+public class VideoTileTests
+{
+    /// <summary>プログラムと同じく UI スレッドの同期コンテキストで回し、メッセージを処理しながら待つ。</summary>
+    private static void Pump(Func<bool> until, int milliseconds)
+    {
+        for (var end = DateTime.Now.AddMilliseconds(milliseconds); !until() && DateTime.Now < end;)
+        {
+            Application.DoEvents();
+            Thread.Sleep(20);
+        }
+    }
+
+    [Fact]
+    public void FailedResolveIsShownReprobedAndRetriedUntilStopped()
+    {
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        using var tile = new VideoTile(1, "CH01");
+        var reprobes = 0;
+        tile.Start(_ => Task.FromException<string>(new IOException("カメラに接続できません")), audio: false,
+                   reprobe: () => reprobes++);
+
+        Pump(() => reprobes >= 2, 10000);
+        Assert.Equal(2, reprobes);
+        Assert.Equal("カメラに接続できません", tile._message);
+
+        var stop = tile.StopAsync();
+        Pump(() => stop.IsCompleted, 5000);
+        Assert.True(stop.IsCompleted);
+        Assert.False(tile.IsActive);
+        Pump(() => false, 3500);
+        Assert.Equal(2, reprobes);
+    }
+
+    [Fact]
+    public async Task MultiViewPagesWrapAndLayoutChangeKeepsTopLeftChannel()
+    {
+        var s = new AppSettings { Layout = ViewLayout.Three };
+        s.Normalize();
+        using var view = new MultiViewPanel();
+        await view.ApplyAsync(s, new StreamCatalog(), new HashSet<int>());
+        Assert.Equal((2, 0), (view.PageCount, view.Page));
+
+        await view.ChangePageAsync(-1);
+        Assert.Equal(1, view.Page);
+
+        // 3×3 の 2 ページ目の左上は CH10。1×1 ではその 10 ページ目になる
+        var one = s.Clone();
+        one.Layout = ViewLayout.One;
+        await view.ApplyAsync(one, new StreamCatalog(), new HashSet<int>());
+        Assert.Equal((16, 9), (view.PageCount, view.Page));
+    }
+}
+
+public class SettingsPageTests
+{
+    private static (Form Form, SettingsPage Page) Show()
+    {
+        var s = new AppSettings();
+        s.Normalize();
+        var page = new SettingsPage(s.Clone());
+        var form = new Form();
+        form.Controls.Add(page);
+        form.Show();
+        return (form, page);
+    }
+
+    [Fact]
+    public void SaveCarriesEditedChannelsAndGeneralFields()
+    {
+        var (form, page) = Show();
+        using var _ = form;
+        AppSettings? saved = null;
+        page.SaveRequested += s => saved = s;
+
+        page._channels.SelectedIndex = 2;
+        page._title.Text = "玄関";
+        page._mode.SelectedIndex = 1;
+        page._rtspUrl.Text = "rtsp://cam.example/live";
+        page._user.Text = "admin";
+        page._password.Text = "pw1";
+        page._recordMain.Checked = true;
+        page._channels.SelectedIndex = 0;
+        page._ip.Text = "127.0.0.1";
+        page._port.Value = 8081;
+        page._subProfile.Text = "Profile_2";
+        page._rtspHost.SelectedIndex = 1;
+        page._recordDir.Text = "/tmp/rec";
+        page._split.SelectedIndex = 3;
+        page._retention.Value = 7;
+        page._layout.SelectedIndex = 1;
+        page._save.PerformClick();
+
+        Assert.NotNull(saved);
+        var third = saved!.Channels[2];
+        Assert.Equal(("玄関", ReceiveMode.Rtsp, "rtsp://cam.example/live", "admin", "pw1", true),
+            (third.Title, third.Mode, third.RtspUrl, third.UserName, third.Password, third.RecordMain));
+        var first = saved.Channels[0];
+        Assert.Equal(("127.0.0.1", 8081, "Profile_2", RtspHostSource.Reported, ReceiveMode.Onvif),
+            (first.IpAddress, first.Port, first.SubProfile, first.RtspHost, first.Mode));
+        Assert.Equal(("/tmp/rec", 6, 7, ViewLayout.Three),
+            (saved.RecordDirectory, saved.SplitHours, saved.RetentionDays, saved.Layout));
+    }
+
+    [Fact]
+    public void CancelRaisesCancelRequested()
+    {
+        var (form, page) = Show();
+        using var _ = form;
+        var cancelled = false;
+        page.SaveRequested += _ => throw new InvalidOperationException("保存されてはいけない");
+        page.CancelRequested += () => cancelled = true;
+
+        page._cancel.PerformClick();
+
+        Assert.True(cancelled);
+    }
+
+    [Fact]
+    public async Task DiscoveryFindsStandInCamerasWithNames()
+    {
+        _ = Cameras.Server;
+
+        var found = await OnvifDiscovery.ProbeAsync(TimeSpan.FromSeconds(2));
+
+        var ours = found.Where(d => d.Port is >= Cameras.Port and < Cameras.Port + 2).ToList();
+        Assert.Equal(new[] { "カメラ 1", "カメラ 2" }, ours.Select(d => d.Name));
+        Assert.All(ours, d => Assert.Equal("127.0.0.1", d.Address));
+        Assert.Equal("StandIn Cam 2", ours[1].Hardware);
+    }
+}
