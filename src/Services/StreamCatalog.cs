@@ -40,17 +40,12 @@ public sealed class StreamCatalog
         Task<StreamUris>? task;
         lock (_gate)
         {
-            if (!_lookups.TryGetValue(channel, out task))
+            // 失敗した問い合わせは使わず、調べ直す
+            if (!_lookups.TryGetValue(channel, out task) || task.IsFaulted || task.IsCanceled)
             {
                 var cfg = (_settings ?? throw new InvalidOperationException("設定がまだありません"))
                     .Channels[channel - 1].Clone();
                 _lookups[channel] = task = Task.Run(() => LookupAsync(cfg));
-                // 失敗した問い合わせは捨てる（その間に差し替わっていなければ）
-                task.ContinueWith(t =>
-                {
-                    lock (_gate)
-                        if (_lookups.TryGetValue(channel, out var cur) && cur == t) _lookups.Remove(channel);
-                }, TaskContinuationOptions.NotOnRanToCompletion);
             }
         }
         return task.WaitAsync(ct);
