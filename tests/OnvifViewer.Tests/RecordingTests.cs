@@ -47,7 +47,9 @@ public class RecordingTests
             await Task.Delay(2000);
             await recorder.StopAllAsync();
 
-            Assert.Equal("Starting,Recording,None", string.Join(",", states));
+            // 映像源の起動が遅れたときは Error を経てやり直してよい
+            Assert.Equal(RecordState.Starting, states[0]);
+            Assert.EndsWith("Starting,Recording,None", string.Join(",", states));
             var file = Assert.Single(Directory.GetFiles(Path.Combine(dir, "CH01")));
             Assert.Matches(@"CH01_\d{8}_\d{6}\.mkv$", file);
             using var probe = Process.Start(new ProcessStartInfo("ffprobe",
