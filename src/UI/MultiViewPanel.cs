@@ -9,7 +9,7 @@ namespace OnvifViewer.UI;
 /// </summary>
 public sealed class MultiViewPanel : UserControl
 {
-    private readonly VideoTile[] _tiles = new VideoTile[16];
+    internal readonly VideoTile[] _tiles = new VideoTile[16];
     private readonly TableLayoutPanel _grid;
     /// <summary>
     /// Blank panels are created afresh on every layout and must be disposed here, because
@@ -21,6 +21,7 @@ public sealed class MultiViewPanel : UserControl
 
     private ViewLayout _layout = ViewLayout.Four;
     private int _page;
+    private int _rebuildCount;   // 待ちの間に次の再構築が始まったかを見分ける
 
     public event Action<int>? ChannelClicked;
     public event Action? SettingsRequested;
@@ -115,6 +116,7 @@ public sealed class MultiViewPanel : UserControl
     private async Task RebuildAsync(HashSet<int> restart, bool layoutChanged)
     {
         var visible = Enumerable.Range(_page * PerPage, PerPage).Where(i => i < _tiles.Length).ToHashSet();
+        int rebuild = ++_rebuildCount;
 
         // Tiles leaving view and restarted tiles are all stopped before any start, so no channel
         // has two streams running at once.
@@ -123,6 +125,10 @@ public sealed class MultiViewPanel : UserControl
             .Select(t => t.StopAsync()));
 
         if (layoutChanged) LayoutGrid();
+
+        // A newer rebuild started while this one awaited the stops (PageDown pressed twice quickly);
+        // it starts the tiles of the page now shown, so this one starts none of its stale page.
+        if (rebuild != _rebuildCount) return;
 
         foreach (var i in visible.OrderBy(i => i))
         {

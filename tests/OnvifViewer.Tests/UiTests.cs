@@ -57,6 +57,29 @@ public class VideoTileTests
         await view.ApplyAsync(one, new StreamCatalog(), new HashSet<int>());
         Assert.Equal((16, 9), (view.PageCount, view.Page));
     }
+
+    [Fact]
+    public void QuickPageChangesLeaveOnlyThePageShownRunning()
+    {
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        var s = new AppSettings { Layout = ViewLayout.Three };
+        s.Normalize();
+        foreach (var c in s.Channels) { c.IpAddress = "127.0.0.1"; c.Port = 1; }
+        var catalog = new StreamCatalog();
+        catalog.Reset(s);
+        using var view = new MultiViewPanel();
+        var apply = view.ApplyAsync(s, catalog, new HashSet<int>());
+        Pump(() => apply.IsCompleted, 5000);
+
+        // PageDown を素早く 2 回：1 回目の組み直しが 2 回目より後に終わっても、表示中のページだけが動く
+        var pages = Task.WhenAll(view.ChangePageAsync(+1), view.ChangePageAsync(+1));
+        Pump(() => pages.IsCompleted, 5000);
+
+        Assert.Equal(0, view.Page);
+        Assert.Equal(Enumerable.Range(0, 9), Enumerable.Range(0, 16).Where(i => view._tiles[i].IsActive));
+        var stop = view.StopAllAsync();
+        Pump(() => stop.IsCompleted, 5000);
+    }
 }
 
 public class SettingsPageTests
