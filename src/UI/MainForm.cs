@@ -308,7 +308,7 @@ public sealed class MainForm : Form
         int per = (int)_multiView.CurrentLayout * (int)_multiView.CurrentLayout;
         // Example: a 3×3 layout on page 1 shows CH10–CH16. Here from = 10 and from + per - 1 = 18,
         // which is capped at 16.
-        int from = _multiView.Page * per + 1, to = Math.Min(16, from + per - 1);
+        int from = _multiView.Page * per + 1, to = Math.Min(AppSettings.ChannelCount, from + per - 1);
         _lblView.Text = _multiView.PageCount > 1
             ? $"表示 {(int)_multiView.CurrentLayout}×{(int)_multiView.CurrentLayout}  CH{from:00}–CH{to:00}（PageUp/PageDown で切替）"
             : $"表示 {(int)_multiView.CurrentLayout}×{(int)_multiView.CurrentLayout}";

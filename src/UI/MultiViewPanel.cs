@@ -9,7 +9,7 @@ namespace OnvifViewer.UI;
 /// </summary>
 public sealed class MultiViewPanel : UserControl
 {
-    internal readonly VideoTile[] _tiles = new VideoTile[16];
+    internal readonly VideoTile[] _tiles = new VideoTile[AppSettings.ChannelCount];
     private readonly TableLayoutPanel _grid;
     /// <summary>
     /// Blank panels are created afresh on every layout and must be disposed here, because
@@ -32,7 +32,7 @@ public sealed class MultiViewPanel : UserControl
     /// <summary>
     /// Example: a 3×3 layout gives ceil(16 / 9) = 2 pages; 4×4 gives one page.
     /// </summary>
-    public int PageCount => (int)Math.Ceiling(16.0 / PerPage);
+    public int PageCount => (int)Math.Ceiling((double)AppSettings.ChannelCount / PerPage);
     private int PerPage => (int)_layout * (int)_layout;
 
     public MultiViewPanel()
