@@ -34,9 +34,9 @@ namespace OnvifViewer
                 }
 
                 LibVLCSharp.Shared.Core.Initialize(null);
-                OnvifViewer.Services.Logger.Info("起動");
+                Services.Logger.Info("起動");
                 Application.Run(new UI.MainForm());
-                OnvifViewer.Services.Logger.Info("終了");
+                Services.Logger.Info("終了");
             }
             finally
             {
@@ -46,7 +46,7 @@ namespace OnvifViewer
 
         private static void ShowAlreadyRunning(string message)
         {
-            OnvifViewer.Services.Logger.Info($"多重起動を検出したため終了: {message.Split('\n')[0]}");
+            Services.Logger.Info($"多重起動を検出したため終了: {message.Split('\n')[0]}");
             MessageBox.Show(message, "OnvifViewer",
                 MessageBoxButtons.OK, MessageBoxIcon.Information);
         }

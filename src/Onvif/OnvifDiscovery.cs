@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
@@ -34,7 +35,7 @@ public static class OnvifDiscovery
 
         // Keyed by "host:port", so a camera that answers on several NICs, or to both probe copies,
         // appears only once; the last reply wins.
-        var found = new System.Collections.Concurrent.ConcurrentDictionary<string, DiscoveredDevice>();
+        var found = new ConcurrentDictionary<string, DiscoveredDevice>();
         await Task.WhenAll(addrs.Select(a => ProbeOnAsync(a, timeout, found, ct)));
 
         return found.Values.OrderBy(d => SortKey(d.Address)).ThenBy(d => d.Port).ToList();
@@ -42,7 +43,7 @@ public static class OnvifDiscovery
 
     private static async Task ProbeOnAsync(
         IPAddress local, TimeSpan timeout,
-        System.Collections.Concurrent.ConcurrentDictionary<string, DiscoveredDevice> found,
+        ConcurrentDictionary<string, DiscoveredDevice> found,
         CancellationToken ct)
     {
         try
@@ -96,7 +97,7 @@ public static class OnvifDiscovery
         """;
 
     private static void TryParse(byte[] buffer,
-        System.Collections.Concurrent.ConcurrentDictionary<string, DiscoveredDevice> found)
+        ConcurrentDictionary<string, DiscoveredDevice> found)
     {
         try
         {

@@ -38,7 +38,7 @@ public sealed class MainForm : Form
     // ====== ステータスバー ======
     private readonly ToolStripStatusLabel _lblView = new();
     private readonly ToolStripStatusLabel _lblRec = new();
-    private readonly ToolStripStatusLabel _lblLog = new() { Spring = true, TextAlign = System.Drawing.ContentAlignment.MiddleLeft };
+    private readonly ToolStripStatusLabel _lblLog = new() { Spring = true, TextAlign = ContentAlignment.MiddleLeft };
     private readonly System.Windows.Forms.Timer _statusTimer = new() { Interval = 1000 };
 
     /// <summary>
@@ -56,7 +56,7 @@ public sealed class MainForm : Form
     {
         Text = "ONVIF Viewer";
         Font = UiFonts.Normal;
-        Size = new System.Drawing.Size(1400, 900);
+        Size = new Size(1400, 900);
         StartPosition = FormStartPosition.CenterScreen;
 
         _settings = SettingsStore.Load();
@@ -69,13 +69,13 @@ public sealed class MainForm : Form
             Dock = DockStyle.Fill,
             // × を描くためにヘッダーを自前で描画する
             DrawMode = TabDrawMode.OwnerDrawFixed,
-            Padding = new System.Drawing.Point(22, 5),
+            Padding = new Point(22, 5),
         };
         _tabs.DrawItem += DrawTab;
         _tabs.MouseDown += TabsMouseDown;
 
         _multiView = new MultiViewPanel { Dock = DockStyle.Fill };
-        _multiTab = new TabPage("マルチビュー") { BackColor = System.Drawing.Color.Black };
+        _multiTab = new TabPage("マルチビュー") { BackColor = Color.Black };
         _multiTab.Controls.Add(_multiView);
         _tabs.TabPages.Add(_multiTab);
 
@@ -172,7 +172,7 @@ public sealed class MainForm : Form
         var tile = new VideoTile(channel, cfg.Label) { Dock = DockStyle.Fill };
         tile.SetName(cfg.Label, cfg.Title, "　メインストリーム");
 
-        var page = new TabPage(MainTabText(cfg)) { BackColor = System.Drawing.Color.Black };
+        var page = new TabPage(MainTabText(cfg)) { BackColor = Color.Black };
         page.Controls.Add(tile);
         // The close callback stops playback before removing the dictionary entry, so the same
         // channel cannot be reopened while its old tile is still stopping.
@@ -250,7 +250,7 @@ public sealed class MainForm : Form
 
     // ==================== タブヘッダーの × ====================
 
-    private static System.Drawing.Rectangle CloseRect(System.Drawing.Rectangle tabRect)
+    private static Rectangle CloseRect(Rectangle tabRect)
         => new(tabRect.Right - 20, tabRect.Top + (tabRect.Height - 16) / 2, 16, 16);
 
     private void DrawTab(object? sender, DrawItemEventArgs e)
@@ -262,7 +262,7 @@ public sealed class MainForm : Form
             e.Graphics.FillRectangle(bg, rect);
 
         // テキストは左寄せ、× は右に置く
-        var textRect = new System.Drawing.Rectangle(rect.X + 6, rect.Y, rect.Width - 6, rect.Height);
+        var textRect = new Rectangle(rect.X + 6, rect.Y, rect.Width - 6, rect.Height);
         TextRenderer.DrawText(e.Graphics, page.Text, Font, textRect, SystemColors.ControlText,
             TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.Left);
         if (page.Tag is ClosableTab)

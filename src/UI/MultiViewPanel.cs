@@ -37,11 +37,11 @@ public sealed class MultiViewPanel : UserControl
 
     public MultiViewPanel()
     {
-        BackColor = System.Drawing.Color.Black;
+        BackColor = Color.Black;
         _grid = new TableLayoutPanel
         {
             Dock = DockStyle.Fill,
-            BackColor = System.Drawing.Color.Black,
+            BackColor = Color.Black,
             Margin = Padding.Empty,
         };
         _grid.MouseUp += OnBackgroundMouseUp;
@@ -168,7 +168,7 @@ public sealed class MultiViewPanel : UserControl
             }
             else // 16 の約数でない分割では最終ページに未配置スロットが出る
             {
-                var blank = new Panel { Dock = DockStyle.Fill, BackColor = System.Drawing.Color.FromArgb(16, 16, 16), Margin = new Padding(1) };
+                var blank = new Panel { Dock = DockStyle.Fill, BackColor = Color.FromArgb(16, 16, 16), Margin = new Padding(1) };
                 blank.MouseUp += OnBackgroundMouseUp;
                 _placeholders.Add(blank);
                 ctrl = blank;
