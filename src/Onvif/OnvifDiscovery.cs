@@ -110,7 +110,7 @@ public static class OnvifDiscovery
             // 複数候補からローカルLANに面したアドレスを選ぶ
             var cands = xAddrs.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries)
                 .Select(s => Uri.TryCreate(s, UriKind.Absolute, out var u) ? u : null)
-                .Where(u => u != null && u!.Scheme.StartsWith("http"))
+                .Where(u => u != null && u.Scheme.StartsWith("http"))
                 .Cast<Uri>()
                 .ToList();
             // An IPv4 host is preferred because SortKey only orders IPv4 literals; any other host

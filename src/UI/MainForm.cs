@@ -200,11 +200,10 @@ public sealed class MainForm : Form
 
     private void StartMain(VideoTile tile, int channel)
     {
-        // The catalog is captured locally; reprobe invalidates that channel's cached stream info
-        // so the next GetAsync fetches it again.
-        var cat = _catalog;
-        tile.Start(async ct => (await cat.GetAsync(channel, ct)).Main, audio: true,
-                   reprobe: () => cat.Invalidate(channel));
+        // reprobe invalidates that channel's cached stream info so the next GetAsync fetches it
+        // again.
+        tile.Start(async ct => (await _catalog.GetAsync(channel, ct)).Main, audio: true,
+                   reprobe: () => _catalog.Invalidate(channel));
     }
 
     // ==================== 設定タブ ====================
@@ -237,13 +236,13 @@ public sealed class MainForm : Form
     {
         // Guards against a second close on the same page, for example a middle click while a save
         // is in progress.
-        if (page.Tag is not ClosableTab ct || !_tabs.TabPages.Contains(page)) return;
+        if (page.Tag is not ClosableTab closable || !_tabs.TabPages.Contains(page)) return;
         page.Tag = null;
 
         // The selection moves to the multiview before the page is removed, so the control does not
         // jump to a neighbouring tab.
         if (_tabs.SelectedTab == page) _tabs.SelectedTab = _multiTab;
-        await ct.OnClose();
+        await closable.OnClose();
         _tabs.TabPages.Remove(page);
         page.Dispose();
     }
