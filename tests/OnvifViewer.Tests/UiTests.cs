@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.IO;
 using OnvifViewer.Models;
 using OnvifViewer.Onvif;
@@ -6,10 +7,33 @@ using OnvifViewer.UI;
 
 namespace OnvifViewer.Tests;
 
-public class VideoTileTests
+/// <summary>
+/// UI のテストはプログラムと同じく UI スレッドの同期コンテキストで回し、メッセージを処理しながら待つ。
+/// Mono の WindowsFormsSynchronizationContext は最初に使ったスレッドへ送り続けるので、そのスレッドは 1 本に決めておく。
+/// </summary>
+internal static class Ui
 {
-    /// <summary>プログラムと同じく UI スレッドの同期コンテキストで回し、メッセージを処理しながら待つ。</summary>
-    private static void Pump(Func<bool> until, int milliseconds)
+    private static readonly BlockingCollection<Action> Work = new();
+
+    static Ui() => new Thread(() => { foreach (var work in Work.GetConsumingEnumerable()) work(); }) { IsBackground = true }.Start();
+
+    public static void Run(Action test) => Run(() => { test(); return Task.CompletedTask; });
+
+    public static void Run(Func<Task> test)
+    {
+        var result = new TaskCompletionSource<Task>();
+        Work.Add(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            var task = test();
+            Pump(() => task.IsCompleted, 30000);
+            result.SetResult(task);
+        });
+        Assert.True(result.Task.Result.IsCompleted, "テストが時間内に終わりませんでした");
+        result.Task.Result.GetAwaiter().GetResult();
+    }
+
+    public static void Pump(Func<bool> until, int milliseconds)
     {
         for (var end = DateTime.Now.AddMilliseconds(milliseconds); !until() && DateTime.Now < end;)
         {
@@ -17,30 +41,32 @@ public class VideoTileTests
             Thread.Sleep(20);
         }
     }
+}
 
+public class VideoTileTests
+{
     [Fact]
-    public void FailedResolveIsShownReprobedAndRetriedUntilStopped()
+    public void FailedResolveIsShownReprobedAndRetriedUntilStopped() => Ui.Run(() =>
     {
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         using var tile = new VideoTile(1, "CH01");
         var reprobes = 0;
         tile.Start(_ => Task.FromException<string>(new IOException("カメラに接続できません")), audio: false,
                    reprobe: () => reprobes++);
 
-        Pump(() => reprobes >= 2, 10000);
+        Ui.Pump(() => reprobes >= 2, 10000);
         Assert.Equal(2, reprobes);
         Assert.Equal("カメラに接続できません", tile._message);
 
         var stop = tile.StopAsync();
-        Pump(() => stop.IsCompleted, 5000);
+        Ui.Pump(() => stop.IsCompleted, 5000);
         Assert.True(stop.IsCompleted);
         Assert.False(tile.IsActive);
-        Pump(() => false, 3500);
+        Ui.Pump(() => false, 3500);
         Assert.Equal(2, reprobes);
-    }
+    });
 
     [Fact]
-    public async Task MultiViewPagesWrapAndLayoutChangeKeepsTopLeftChannel()
+    public void MultiViewPagesWrapAndLayoutChangeKeepsTopLeftChannel() => Ui.Run(async () =>
     {
         var s = new AppSettings { Layout = ViewLayout.Three };
         s.Normalize();
@@ -56,30 +82,26 @@ public class VideoTileTests
         one.Layout = ViewLayout.One;
         await view.ApplyAsync(one, new StreamCatalog(), new HashSet<int>());
         Assert.Equal((16, 9), (view.PageCount, view.Page));
-    }
+    });
 
     [Fact]
-    public void QuickPageChangesLeaveOnlyThePageShownRunning()
+    public void QuickPageChangesLeaveOnlyThePageShownRunning() => Ui.Run(async () =>
     {
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         var s = new AppSettings { Layout = ViewLayout.Three };
         s.Normalize();
         foreach (var c in s.Channels) { c.IpAddress = "127.0.0.1"; c.Port = 1; }
         var catalog = new StreamCatalog();
         catalog.Reset(s);
         using var view = new MultiViewPanel();
-        var apply = view.ApplyAsync(s, catalog, new HashSet<int>());
-        Pump(() => apply.IsCompleted, 5000);
+        await view.ApplyAsync(s, catalog, new HashSet<int>());
 
         // PageDown を素早く 2 回：1 回目の組み直しが 2 回目より後に終わっても、表示中のページだけが動く
-        var pages = Task.WhenAll(view.ChangePageAsync(+1), view.ChangePageAsync(+1));
-        Pump(() => pages.IsCompleted, 5000);
+        await Task.WhenAll(view.ChangePageAsync(+1), view.ChangePageAsync(+1));
 
         Assert.Equal(0, view.Page);
         Assert.Equal(Enumerable.Range(0, 9), Enumerable.Range(0, 16).Where(i => view._tiles[i].IsActive));
-        var stop = view.StopAllAsync();
-        Pump(() => stop.IsCompleted, 5000);
-    }
+        await view.StopAllAsync();
+    });
 }
 
 public class SettingsPageTests
@@ -96,7 +118,7 @@ public class SettingsPageTests
     }
 
     [Fact]
-    public void SaveCarriesEditedChannelsAndGeneralFields()
+    public void SaveCarriesEditedChannelsAndGeneralFields() => Ui.Run(() =>
     {
         var (form, page) = Show();
         using var _ = form;
@@ -130,10 +152,10 @@ public class SettingsPageTests
             (first.IpAddress, first.Port, first.SubProfile, first.RtspHost, first.Mode));
         Assert.Equal(("/tmp/rec", 6, 7, ViewLayout.Three),
             (saved.RecordDirectory, saved.SplitHours, saved.RetentionDays, saved.Layout));
-    }
+    });
 
     [Fact]
-    public void CancelRaisesCancelRequested()
+    public void CancelRaisesCancelRequested() => Ui.Run(() =>
     {
         var (form, page) = Show();
         using var _ = form;
@@ -144,7 +166,7 @@ public class SettingsPageTests
         page._cancel.PerformClick();
 
         Assert.True(cancelled);
-    }
+    });
 
     [Fact]
     public async Task DiscoveryFindsStandInCamerasWithNames()
