@@ -25,7 +25,9 @@ internal static class Ui
         Work.Add(() =>
         {
             SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-            var task = test();
+            Task task;
+            try { task = test(); }
+            catch (Exception ex) { task = Task.FromException(ex); }   // 同期のテストの失敗もここで返す
             Pump(() => task.IsCompleted, 30000);
             result.SetResult(task);
         });
